@@ -560,7 +560,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
             MarkStoreDirty();
         }
 
-        private static void StoreUpdate(string rpc, object[] args)
+        private static void StoreUpdate(string rpc, params object[] args)
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer() || !Plugin.SharePins.Value) return;
             EnsureStore();

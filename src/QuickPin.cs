@@ -28,6 +28,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
         private static bool _serverEnforced;
         private static bool _loaded;
         private static int _version;
+        internal static int TintVersion { get { return _version; } }
 
         private static readonly int HitMask = LayerMask.GetMask("item", "piece", "piece_nonsolid",
             "Default", "static_solid", "Default_small", "character", "character_net", "vehicle");
