@@ -235,11 +235,11 @@ namespace PlayerColorCompassAndQuickPinTweaks
             if (pin != null) pin.m_checked = isChecked;
         }
 
-        private static void ApplyAdd(int type, Vector3 pos, string name)
+        private static void ApplyAdd(int type, Vector3 pos, string name, bool isChecked = false)
         {
             Minimap map = Minimap.instance;
             if (map == null || !ColorSync.SharePinsEffective || Find(map, type, pos) != null) return;
-            map.AddPin(pos, (Minimap.PinType)type, name, true, false, 0L,
+            map.AddPin(pos, (Minimap.PinType)type, name, true, isChecked, 0L,
                        default(Splatform.PlatformUserID));
         }
 
@@ -635,7 +635,8 @@ namespace PlayerColorCompassAndQuickPinTweaks
                 Relay(rpc, AddRpc, type, pos, name);
                 if (hex != "") Relay(rpc, TintRpc, type, pos, hex);
                 if (isChecked) Relay(rpc, CheckRpc, type, pos, true);
-                ApplyAdd(type, pos, name);
+                if (hex != "") SharedTints[key] = hc;
+                ApplyAdd(type, pos, name, isChecked);
             }
 
             ZPackage reply = new ZPackage();
