@@ -361,7 +361,11 @@ namespace Example
             for (int i = 0; i < t.childCount; i++) PrintTree(t.GetChild(i), indent + "  ");
         }
 
-        private static string Fmt(float value) { return (value == 0f ? 0f : value).ToString("0.##", CultureInfo.InvariantCulture); }
+        private static string Fmt(float value)
+        {
+            string text = value.ToString("0.##", CultureInfo.InvariantCulture);
+            return text == "-0" ? "0" : text;
+        }
 
         private static string Coordinates(Vector3 v, bool xy = false)
         {
@@ -380,9 +384,10 @@ namespace Example
             {
                 while (i < line.Length && line[i] == ' ') i++;
                 if (i >= line.Length) break;
+                string rest = line.Substring(i).TrimEnd();
                 if (words.Count == count)
                 {
-                    words.Add(line.Substring(i).TrimEnd());
+                    words.Add(rest.Length > 1 && rest[0] == '"' && rest[rest.Length - 1] == '"' ? rest.Substring(1, rest.Length - 2) : rest);
                     break;
                 }
                 bool quoted = line[i] == '"';
