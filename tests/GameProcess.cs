@@ -121,12 +121,12 @@ namespace Tests
             return string.Join("\n", block);
         }
 
-        /// <summary>Sends the command, waits for its answer and gives that line.</summary>
+        /// <summary>Sends the command, waits for its answer and gives the line from there.</summary>
         public string Ask(string command, string answer)
         {
             int from = LineCount;
             Send(command);
-            return WaitFor(answer, 30, from).Value;
+            return WaitFor(answer + ".*", 30, from).Value;
         }
 
         public void Wait(double seconds)
