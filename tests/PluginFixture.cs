@@ -23,18 +23,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.PluginGUID + ".cfg"), "[Pins]\nPinRange = 25\n");
             UserInfo.m_localUser = new UserInfo { m_id = new PlatformUserID("Steam", "1"), m_displayName = "Host" };
 
-            TextWriter console = System.Console.Out;
-            StringWriter log = new StringWriter();
-            System.Console.SetOut(log);
-            try
-            {
-                new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-            }
-            finally
-            {
-                System.Console.SetOut(console);
-            }
-            LoadLog = log.ToString();
+            LoadLog = Log(() => new GameObject("BepInEx_Manager").AddComponent<Plugin>());
 
             ZNet.m_isServer = true;
             ZNet.m_worldName = "Meadows";
@@ -56,6 +45,23 @@ namespace Tests
         public static object Call(Type type, string method, params object[] args)
         {
             return AccessTools.Method(type, method).Invoke(null, args);
+        }
+
+        /// <summary>What the plug-in logs while the action runs.</summary>
+        public static string Log(Action action)
+        {
+            TextWriter console = System.Console.Out;
+            StringWriter log = new StringWriter();
+            System.Console.SetOut(log);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                System.Console.SetOut(console);
+            }
+            return log.ToString();
         }
 
         public static Traverse Field(Type type, string name)
