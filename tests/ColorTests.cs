@@ -19,10 +19,9 @@ namespace Tests
             using (GameProcess cat = GameProcess.Client(server, catDir, "--user", "Steam_3", "--name", "Cat"))
             {
                 cat.Ask("set Players MyColor FF0000", "MyColor = FF0000FF");
-                cat.Wait(1.5);
-                Assert.Contains("\"Host\" at (0, 0) color 00FF00FF", cat.Look("map"));
-                Assert.Contains("\"Cat\" at (0, 0) color FF0000FF", server.Look("map"));
-                Assert.Contains("Steam_3=FF0000", server.File("PlayerColorCompass.colors.txt"));
+                cat.LookUntil("map", "\"Host\" at (0, 0) color 00FF00FF");
+                server.LookUntil("map", "\"Cat\" at (0, 0) color FF0000FF");
+                server.FileHas("PlayerColorCompass.colors.txt", "Steam_3=FF0000");
                 cat.Quit();
             }
 
@@ -31,15 +30,13 @@ namespace Tests
             File.WriteAllText(catConfig, File.ReadAllText(catConfig).Replace("MyColor = FF0000FF", "MyColor = 0000FFFF"));
             using GameProcess again = GameProcess.Client(server, catDir, "--user", "Steam_3", "--name", "Cat");
             again.WaitFor("the server knows this player's color");
-            Assert.Contains("MyColor = FF0000FF", again.File("com.playercolorcompass.cfg"));
+            again.FileHas("com.playercolorcompass.cfg", "MyColor = FF0000FF");
 
             // A player the table doesn't know (no mod) has the colour made from its id.
             string danDir = GameProcess.NewDir();
             Directory.CreateDirectory(Path.Combine(danDir, "BepInEx", "plugins"));
             using GameProcess dan = GameProcess.Client(server, danDir, "--user", "Steam_4", "--name", "Dan");
-            dan.Wait(1);
-            string expected = ColorUtility.ToHtmlStringRGB(ColorSync.DefaultColorFor("Steam_4"));
-            Assert.Contains("\"Dan\" at (0, 0) color " + expected, server.Look("map"));
+            server.LookUntil("map", "\"Dan\" at (0, 0) color " + ColorUtility.ToHtmlStringRGB(ColorSync.DefaultColorFor("Steam_4")));
         }
 
         [Fact]
@@ -63,23 +60,19 @@ namespace Tests
             using GameProcess server = GameProcess.Server(GameProcess.NewDir(), "--user", "Steam_1", "--name", "Host", "--admins", "Steam_2");
             using GameProcess bob = GameProcess.Client(server, GameProcess.NewDir(), "--user", "Steam_2", "--name", "Bob");
             GameProcess cat = GameProcess.Client(server, GameProcess.NewDir(), "--user", "Steam_3", "--name", "Cat");
-            bob.Wait(3);
-            string rows = bob.Look("config");
+            string rows = bob.LookUntil("config", "label \"Cat (am_3)\"");
             Assert.Contains("label \"[Admin - Player colors]\"", rows);
             Assert.Contains("label \"Host (am_1)\"", rows);
-            Assert.Contains("label \"Cat (am_3)\"", rows);
             Assert.DoesNotContain("[Admin - Player colors]", cat.Look("config"));
 
             bob.Ask("set \"Admin - Player colors\" \"Cat (am_3)\" 0000FF", "Cat \\(am_3\\) = 0000FFFF");
-            bob.Wait(1.5);
-            Assert.Contains("MyColor = 0000FFFF", cat.File("com.playercolorcompass.cfg"));
-            Assert.Contains("\"Cat\" at (0, 0) color 0000FFFF", server.Look("map"));
-            Assert.Contains("Steam_3=0000FF", server.File("PlayerColorCompass.colors.txt"));
+            cat.FileHas("com.playercolorcompass.cfg", "MyColor = 0000FFFF");
+            server.LookUntil("map", "\"Cat\" at (0, 0) color 0000FFFF");
+            server.FileHas("PlayerColorCompass.colors.txt", "Steam_3=0000FF");
 
             cat.Quit();
             cat.Dispose();
-            bob.Wait(3);
-            Assert.DoesNotContain("Cat (am_3)", bob.Look("config"));
+            bob.LookWithout("config", "Cat (am_3)");
         }
 
         [Fact]
@@ -91,23 +84,23 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(catDir, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(catDir, "BepInEx", "config", "com.playercolorcompass.cfg"), "[Pins]\nSharePins = False\n");
             GameProcess cat = GameProcess.Client(server, catDir, "--user", "Steam_3", "--name", "Cat");
-            cat.Wait(2);
+            cat.FileHas("com.playercolorcompass.cfg", "SharePins = True");
             Assert.Contains("SharePins = True", cat.Ask("set Pins SharePins false", "SharePins ="));
-            Assert.DoesNotContain("label \"SharePins\"", cat.Look("config"));
+            cat.LookWithout("config", "label \"SharePins\"");
             Assert.Contains("label \"SharePins\"", bob.Look("config"));
 
             server.Ask("set Pins SharePins false", "SharePins = False");
-            cat.Wait(1);
+            cat.FileHas("com.playercolorcompass.cfg", "SharePins = False");
             Assert.Contains("SharePins = False", cat.Ask("set Pins SharePins true", "SharePins ="));
 
             bob.Ask("set Pins SharePins true", "SharePins = True");
             server.WaitFor("Admin Steam_2 set SharePins = True");
-            cat.Wait(1);
+            cat.FileHas("com.playercolorcompass.cfg", "SharePins = True");
             Assert.Contains("SharePins = True", cat.Ask("set Pins SharePins false", "SharePins ="));
 
             cat.Quit();
+            Assert.Contains("SharePins = False", cat.File("com.playercolorcompass.cfg"));
             cat.Dispose();
-            Assert.Contains("SharePins = False", File.ReadAllText(Path.Combine(catDir, "BepInEx", "config", "com.playercolorcompass.cfg")));
         }
 
         [Fact]
@@ -116,8 +109,7 @@ namespace Tests
             using GameProcess server = GameProcess.Server(GameProcess.NewDir(), "--user", "Steam_1", "--name", "Host");
             server.Ask("set Players MyColor 00FF00", "MyColor");
             using GameProcess bob = GameProcess.Client(server, GameProcess.NewDir(), "--user", "Steam_2", "--name", "Bob");
-            bob.Wait(1.5);
-            Assert.Contains("\"Host\" at (0, 0) color 00FF00FF label 00FF00FF sprite marker", bob.Look("map"));
+            bob.LookUntil("map", "\"Host\" at (0, 0) color 00FF00FF label 00FF00FF sprite marker");
             bob.Ask("set Players ColorMapIcons false", "ColorMapIcons = False");
             Assert.Contains("\"Host\" at (0, 0) color FFFFFFFF label FFFFFFFF sprite Player", bob.Look("map"));
         }

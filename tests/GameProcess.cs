@@ -121,6 +121,44 @@ namespace Tests
             return string.Join("\n", block);
         }
 
+        /// <summary>Repeats a look until what it shows has all the texts, and gives that.</summary>
+        public string LookUntil(string command, params string[] texts)
+        {
+            string shown = Repeat(command, view => Array.TrueForAll(texts, view.Contains), 30);
+            foreach (string text in texts) Assert.Contains(text, shown);
+            return shown;
+        }
+
+        /// <summary>Repeats a look until what it shows lacks the text, and gives that.</summary>
+        public string LookWithout(string command, string text, int seconds = 30)
+        {
+            string shown = Repeat(command, view => !view.Contains(text), seconds);
+            Assert.DoesNotContain(text, shown);
+            return shown;
+        }
+
+        private string Repeat(string command, Predicate<string> done, int seconds)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            string shown = Look(command);
+            while (!done(shown) && clock.Elapsed.TotalSeconds < seconds) shown = Look(command);
+            return shown;
+        }
+
+        /// <summary>Waits until a file in the config folder has the text, and gives the file.</summary>
+        public string FileHas(string name, string text, int seconds = 30)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            string content = File(name);
+            while (!content.Contains(text) && clock.Elapsed.TotalSeconds < seconds)
+            {
+                Thread.Sleep(100);
+                content = File(name);
+            }
+            Assert.Contains(text, content);
+            return content;
+        }
+
         /// <summary>Sends the command, waits for its answer and gives the line from there.</summary>
         public string Ask(string command, string answer)
         {
@@ -137,7 +175,14 @@ namespace Tests
         public string File(string name)
         {
             string path = Path.Combine(Dir, "BepInEx", "config", name);
-            return System.IO.File.Exists(path) ? System.IO.File.ReadAllText(path) : "";
+            try
+            {
+                return System.IO.File.ReadAllText(path);
+            }
+            catch (IOException)
+            {
+                return "";
+            }
         }
 
         public int Quit()

@@ -21,6 +21,13 @@ namespace Tests
             return client;
         }
 
+        /// <summary>The server's SharePins, once these clients have it.</summary>
+        private static void SetSharing(GameProcess server, bool on, params GameProcess[] clients)
+        {
+            server.Ask("set Pins SharePins " + on, "SharePins = " + on);
+            foreach (GameProcess client in clients) client.FileHas("com.playercolorcompass.cfg", "SharePins = " + on);
+        }
+
         [Fact]
         public void PinsPlacedRenamedCheckedAndRemovedReachEverybodyAndTheServersList()
         {
@@ -30,38 +37,29 @@ namespace Tests
             using GameProcess cat = Client(server, "Steam_3", "Cat");
             bob.Send("pin Icon0 10 10 Camp", "pin Icon1 -20 30 Ore");
             cat.Send("pin Icon2 40 40 Lake");
-            bob.Wait(1.5);
             foreach (GameProcess game in new[] { server, bob, cat })
             {
-                string map = game.Look("map");
-                Assert.Contains("Icon0 \"Camp\" at (10, 10)", map);
-                Assert.Contains("Icon1 \"Ore\" at (-20, 30)", map);
-                Assert.Contains("Icon2 \"Lake\" at (40, 40)", map);
+                game.LookUntil("map", "Icon2 \"Lake\" at (40, 40)", "Icon0 \"Camp\" at (10, 10)", "Icon1 \"Ore\" at (-20, 30)");
             }
 
             bob.Send("rename 10 10 Base");
             cat.Send("mapclick -20 30");
             server.Send("unpin 40 40");
-            bob.Wait(1.5);
             foreach (GameProcess game in new[] { server, bob, cat })
             {
-                string map = game.Look("map");
-                Assert.Contains("Icon0 \"Base\" at (10, 10)", map);
-                Assert.Contains("Icon1 \"Ore\" at (-20, 30) checked", map);
-                Assert.DoesNotContain("Lake", map);
+                game.LookWithout("map", "Lake");
+                game.LookUntil("map", "Icon1 \"Ore\" at (-20, 30) checked", "Icon0 \"Base\" at (10, 10)");
             }
 
-            bob.Wait(3.5);
-            string list = server.File("PlayerColorCompass.serverpins.txt");
+            string list = server.FileHas("PlayerColorCompass.serverpins.txt", "D|Meadows|2|40|40");
             Assert.Contains("P|Meadows|0|10|0|10|0|Base", list);
             Assert.Contains("P|Meadows|1|-20|0|30|1|Ore", list);
-            Assert.Contains("D|Meadows|2|40|40", list);
             server.Quit();
             server.Dispose();
 
             using GameProcess again = Server(serverDir);
             using GameProcess dan = Client(again, "Steam_4", "Dan");
-            string danMap = dan.Look("map");
+            string danMap = dan.LookUntil("map", "Base");
             Assert.Contains("Icon0 \"Base\" at (10, 10)", danMap);
             Assert.Contains("Icon1 \"Ore\" at (-20, 30) checked", danMap);
             Assert.DoesNotContain("Lake", danMap);
@@ -75,24 +73,21 @@ namespace Tests
             string catDir = GameProcess.NewDir();
             GameProcess cat = Client(server, "Steam_3", "Cat", catDir);
             cat.Send("pin Icon0 5 5 Mine");
-            server.Ask("set Pins SharePins false", "SharePins = False");
-            cat.Wait(0.5);
+            bob.LookUntil("map", "Mine");
+            SetSharing(server, false, cat);
             cat.Send("pin Icon1 7 7 Quiet");
             cat.Quit();
             cat.Dispose();
 
-            server.Ask("set Pins SharePins true", "SharePins = True");
-            bob.Wait(0.5);
+            SetSharing(server, true, bob);
             bob.Send("unpin 5 5", "pin Icon2 9 9 New");
-            bob.Wait(1);
+            server.LookUntil("map", "New");
             Assert.DoesNotContain("Quiet", bob.Look("map"));
             using GameProcess again = Client(server, "Steam_3", "Cat", catDir);
-            again.Wait(1);
-            string catMap = again.Look("map");
-            Assert.Contains("Icon2 \"New\" at (9, 9)", catMap);
+            string catMap = again.LookUntil("map", "Icon2 \"New\" at (9, 9)");
             Assert.Contains("Icon1 \"Quiet\" at (7, 7)", catMap);
             Assert.DoesNotContain("Mine", catMap);
-            Assert.Contains("Icon1 \"Quiet\" at (7, 7)", bob.Look("map"));
+            bob.LookUntil("map", "Icon1 \"Quiet\" at (7, 7)");
         }
 
         [Fact]
@@ -102,8 +97,7 @@ namespace Tests
             using GameProcess bob = Client(server, "Steam_2", "Bob");
             string catDir = GameProcess.NewDir();
             GameProcess cat = Client(server, "Steam_3", "Cat", catDir);
-            server.Ask("set Pins SharePins false", "SharePins = False");
-            cat.Wait(0.5);
+            SetSharing(server, false, cat);
             cat.Send("pin Icon1 7 7 Quiet");
             cat.Quit();
             cat.Dispose();
@@ -115,10 +109,8 @@ namespace Tests
             again.WaitFor("Pins matched to the server's list: 0 added, 1 removed");
             Assert.DoesNotContain("Quiet", again.Look("map"));
             Assert.DoesNotContain("Quiet", bob.Look("map"));
-            again.Wait(2);
-            string config = again.Look("config");
-            Assert.DoesNotContain("ServerPinsReplaceMine", config);
-            Assert.Contains("ServerPinsReplaceMine = True", again.File("com.playercolorcompass.cfg"));
+            again.LookWithout("config", "ServerPinsReplaceMine");
+            again.FileHas("com.playercolorcompass.cfg", "ServerPinsReplaceMine = True");
         }
 
         [Fact]
@@ -127,23 +119,19 @@ namespace Tests
             using GameProcess server = Server();
             using GameProcess bob = Client(server, "Steam_2", "Bob");
             using GameProcess cat = Client(server, "Steam_3", "Cat");
-            server.Ask("set Pins SharePins false", "SharePins = False");
-            cat.Wait(0.5);
+            SetSharing(server, false, cat, bob);
             cat.Send("pin Icon1 7 7 Quiet", "mapclick 7 7");
             bob.Send("pin Icon2 -7 7 Loud");
-            server.Ask("set Pins SharePins true", "SharePins = True");
-            cat.Wait(2.5);
-            Assert.DoesNotContain("Sync everybody's pins now", cat.Look("config"));
-            Assert.Contains("button \"Sync everybody's pins now\"", bob.Look("config"));
+            cat.LookUntil("map", "Quiet\" at (7, 7) checked");
+            bob.LookUntil("map", "Loud");
+            SetSharing(server, true, cat, bob);
+            bob.LookUntil("config", "button \"Sync everybody's pins now\"");
+            Assert.DoesNotContain("Sync everybody's pins now", cat.LookUntil("config", "Sync pin settings"));
+            Assert.DoesNotContain("Quiet", bob.Look("map"));
             bob.Send("click Sync everybody's pins now");
             server.WaitFor("Admin Steam_2 asked everybody to share their pins");
-            bob.Wait(1.5);
             foreach (GameProcess game in new[] { server, bob, cat })
-            {
-                string map = game.Look("map");
-                Assert.Contains("Icon1 \"Quiet\" at (7, 7) checked", map);
-                Assert.Contains("Icon2 \"Loud\" at (-7, 7)", map);
-            }
+                game.LookUntil("map", "Icon1 \"Quiet\" at (7, 7) checked", "Icon2 \"Loud\" at (-7, 7)");
         }
 
         [Fact]
@@ -151,19 +139,14 @@ namespace Tests
         {
             using GameProcess server = Server();
             using GameProcess bob = Client(server, "Steam_2", "Bob");
-            server.Send("spawn thing Raspberry 0 5");
-            server.Wait(0.5);
-            server.Send("key P", "type Berries", "click #17", "key Return");
+            server.Send("spawn thing Raspberry 0 5", "key P", "type Berries", "click #17", "key Return");
             server.WaitFor("Pinned: Berries");
-            bob.Wait(1);
-            Assert.Contains("Icon3 \"Berries\" at (0, 5) color F09A2BFF", bob.Look("map"));
-            bob.Wait(3);
-            Assert.Contains("C|Meadows|3|0|0|5|F09A2B", server.File("PlayerColorCompass.serverpins.txt"));
+            bob.LookUntil("map", "Icon3 \"Berries\" at (0, 5) color F09A2BFF");
+            server.FileHas("PlayerColorCompass.serverpins.txt", "C|Meadows|3|0|0|5|F09A2B");
 
             server.Look("config");
             server.Send("click #73");
-            bob.Wait(2);
-            Assert.Contains("Icon3 \"Berries\" at (0, 5) color F2D43AFF", bob.Look("map"));
+            bob.LookUntil("map", "Icon3 \"Berries\" at (0, 5) color F2D43AFF");
         }
 
         [Fact]
@@ -172,15 +155,12 @@ namespace Tests
             using GameProcess server = Server();
             using GameProcess bob = Client(server, "Steam_2", "Bob");
             using GameProcess cat = Client(server, "Steam_3", "Cat");
-            server.Ask("set Pins SharePins false", "SharePins = False");
-            bob.Wait(0.5);
+            SetSharing(server, false, bob);
             bob.Send("pin Icon0 3 3 Hidden");
-            bob.Wait(0.5);
-            server.Ask("set Pins SharePins true", "SharePins = True");
-            bob.Wait(0.5);
+            bob.LookUntil("map", "Hidden");
+            SetSharing(server, true, bob);
             bob.Send("die", "pin Icon4 6 6 <b>$x|y</b>");
-            bob.Wait(1.5);
-            string map = cat.Look("map");
+            string map = cat.LookUntil("map", "Icon4");
             Assert.DoesNotContain("Hidden", map);
             Assert.DoesNotContain("Death", map);
             Assert.Contains("Icon4 \" b  x y /b \" at (6, 6)", map);
