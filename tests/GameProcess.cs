@@ -145,6 +145,13 @@ namespace Tests
             return shown;
         }
 
+        /// <summary>The index of a control in an admin's settings window, once its admin button is drawn.</summary>
+        public int AdminConfigIndex(string control)
+        {
+            string window = LookUntil("config", control, "button \"Sync everybody's pins now\"");
+            return int.Parse(Regex.Match(window, @"#(\d+) " + Regex.Escape(control)).Groups[1].Value);
+        }
+
         /// <summary>Waits until a file in the config folder has the text, and gives the file.</summary>
         public string FileHas(string name, string text, int seconds = 30)
         {

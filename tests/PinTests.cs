@@ -144,8 +144,7 @@ namespace Tests
             bob.LookUntil("map", "Icon3 \"Berries\" at (0, 5) color F09A2BFF");
             server.FileHas("PlayerColorCompass.serverpins.txt", "C|Meadows|3|0|0|5|F09A2B");
 
-            server.Look("config");
-            server.Send("click #73");
+            server.Send("click #" + (server.AdminConfigIndex("textfield \"Berries\"") + 1));
             bob.LookUntil("map", "Icon3 \"Berries\" at (0, 5) color F2D43AFF");
         }
 
