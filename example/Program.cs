@@ -102,7 +102,14 @@ namespace Example
                 if (!_started || _clock.Elapsed.TotalSeconds < _waitUntil) continue;
                 if (_input.TryTake(out string line))
                 {
-                    if (!Execute(line.Trim())) break;
+                    try
+                    {
+                        if (!Execute(line.Trim())) break;
+                    }
+                    catch (FormatException)
+                    {
+                        System.Console.WriteLine("Not a number in: " + line);
+                    }
                 }
                 else if (_input.IsCompleted)
                 {
@@ -177,7 +184,7 @@ namespace Example
         private bool Execute(string line)
         {
             List<string> words = Words(line, 1);
-            if (line.Length == 0 || line.StartsWith("#")) return true;
+            if (line.Length == 0) return true;
             switch (words[0])
             {
                 case "quit": return false;
@@ -228,20 +235,13 @@ namespace Example
                         System.Console.WriteLine("No pin type " + w[1]);
                         break;
                     }
-                    Minimap.PinData pin = map.AddPin(Point(w[2], w[3]), type, "", true, false);
-                    map.ShowPinNameInput(pin);
-                    map.OnPinTextEntered(w.Count > 4 ? w[4] : "");
+                    Name(map, map.AddPin(Point(w[2], w[3]), type, "", true, false), w[4]);
                     break;
                 case "rename":
                     w = Words(line, 3);
                     Minimap.PinData named = map.GetClosestPin(Point(w[1], w[2]), 5f, true);
-                    if (named == null)
-                    {
-                        System.Console.WriteLine("No pin there");
-                        break;
-                    }
-                    map.ShowPinNameInput(named);
-                    map.OnPinTextEntered(w.Count > 3 ? w[3] : "");
+                    if (named != null) Name(map, named, w[3]);
+                    else System.Console.WriteLine("No pin there");
                     break;
                 case "unpin":
                     w = Words(line, 2);
@@ -275,6 +275,13 @@ namespace Example
                     System.Console.WriteLine("Unknown command: " + command);
                     break;
             }
+        }
+
+        /// <summary>The name box shown for a pin and the name typed into it.</summary>
+        private static void Name(Minimap map, Minimap.PinData pin, string name)
+        {
+            map.ShowPinNameInput(pin);
+            map.OnPinTextEntered(name);
         }
 
         private static void Key(List<string> words)

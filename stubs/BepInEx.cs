@@ -70,7 +70,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) { Log("Info   ", data); }
         public void LogWarning(object data) { Log("Warning", data); }
-        public void LogError(object data) { Log("Error  ", data); }
 
         private void Log(string level, object data)
         {
@@ -135,21 +134,13 @@ namespace BepInEx.Configuration
         }
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
-    }
-
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue,
-            ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, ConfigDescription description)
         {
             ConfigFile = configFile;
             Definition = definition;
             SettingType = settingType;
-            DefaultValue = defaultValue;
             Description = description ?? new ConfigDescription("");
         }
 
@@ -157,7 +148,6 @@ namespace BepInEx.Configuration
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
         public string GetSerializedValue() { return TypeConverter.ToText(BoxedValue); }
@@ -174,7 +164,7 @@ namespace BepInEx.Configuration
         private T _value;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description)
+            : base(configFile, definition, typeof(T), description)
         {
             _value = defaultValue;
         }
@@ -190,7 +180,7 @@ namespace BepInEx.Configuration
                 if (Equals(_value, value)) return;
                 _value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.Save();
             }
         }
 
@@ -222,8 +212,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             return Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -253,12 +241,6 @@ namespace BepInEx.Configuration
         }
 
         public ConfigEntryBase[] GetConfigEntries() { return _entries.ToArray(); }
-
-        internal void OnSettingChanged(ConfigEntryBase entry)
-        {
-            Save();
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-        }
 
         public void Reload()
         {

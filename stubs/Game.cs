@@ -343,7 +343,7 @@ public class ZNet : MonoBehaviour
         public Vector3 m_position;
     }
 
-    public enum ConnectionStatus { None, Connected, ErrorConnectFailed, ErrorDisconnected }
+    public enum ConnectionStatus { Connected, ErrorConnectFailed, ErrorDisconnected }
 
     public static ZNet instance;
 
@@ -639,7 +639,6 @@ public class ZNetScene : MonoBehaviour
 
 public interface Hoverable
 {
-    string GetHoverText();
     string GetHoverName();
 }
 
@@ -647,7 +646,6 @@ public class HoverText : MonoBehaviour, Hoverable
 {
     public string m_text = "";
 
-    public string GetHoverText() { return m_text; }
     public string GetHoverName() { return m_text; }
 }
 

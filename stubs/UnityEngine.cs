@@ -86,10 +86,6 @@ namespace UnityEngine
 
         public int layer;
 
-        public GameObject() : this("GameObject")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -246,11 +242,6 @@ namespace UnityEngine
             return copy;
         }
 
-        public void SetParent(Transform newParent)
-        {
-            SetParent(newParent, true);
-        }
-
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 world = position;
@@ -356,7 +347,6 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
 
         public static Vector2 zero { get { return new Vector2(0f, 0f); } }
-        public static Vector2 one { get { return new Vector2(1f, 1f); } }
 
         public float sqrMagnitude { get { return x * x + y * y; } }
         public float magnitude { get { return Mathf.Sqrt(sqrMagnitude); } }
@@ -391,7 +381,6 @@ namespace UnityEngine
         public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
         public static Vector3 right { get { return new Vector3(1f, 0f, 0f); } }
         public static Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
-        public static Vector3 forward { get { return new Vector3(0f, 0f, 1f); } }
 
         public float sqrMagnitude { get { return x * x + y * y + z * z; } }
         public float magnitude { get { return Mathf.Sqrt(sqrMagnitude); } }
@@ -514,7 +503,6 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
 
         public static float Sin(float f) { return (float)Math.Sin(f); }
         public static float Cos(float f) { return (float)Math.Cos(f); }
@@ -695,7 +683,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) { Pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) { return Pixels[y * width + x]; }
         public Color[] GetPixels() { return (Color[])Pixels.Clone(); }
         public void SetPixels(Color[] colors) { Array.Copy(colors, Pixels, Pixels.Length); }
         public void Apply() { }
@@ -746,12 +733,10 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect textureRect { get; private set; }
-        public Rect rect { get { return textureRect; } }
-        public Vector2 pivot { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite { texture = texture, textureRect = rect, pivot = pivot };
+            return new Sprite { texture = texture, textureRect = rect };
         }
     }
 
@@ -759,7 +744,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get { return time; } }
-        public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
@@ -902,7 +886,6 @@ namespace UnityEngine
         /// <summary>One frame: time moves on, Update runs, then a GUI pass for each key event and a repaint pass.</summary>
         public static void Step(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.frameCount++;
             foreach (MonoBehaviour behaviour in Behaviours.ToArray())
