@@ -141,7 +141,8 @@ namespace Tests
             IDictionary presets = (IDictionary)System.Activator.CreateInstance(PluginFixture.Field(typeof(QuickPin), "LocalPresets").GetValue().GetType());
             object[] args = { package, null, presets };
             Assert.True((bool)PluginFixture.Call(typeof(QuickPin), "ReadPresetPackage", args));
-            Assert.Equal(new object[] { "Raspberry" }, new ArrayList(presets.Keys).ToArray());
+            Assert.Single(presets);
+            Assert.True(presets.Contains("Raspberry"));
 
             ZPackage tooMany = new ZPackage();
             tooMany.Write(true);
