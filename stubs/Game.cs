@@ -490,21 +490,18 @@ public class ZNet : MonoBehaviour
         if (m_isServer)
         {
             List<PlayerInfo> players = GetPlayerList();
-            foreach (ZNetPeer peer in m_peers)
+            ZPackage package = new ZPackage();
+            package.Write(players.Count);
+            foreach (PlayerInfo info in players)
             {
-                ZPackage package = new ZPackage();
-                package.Write(players.Count);
-                foreach (PlayerInfo info in players)
-                {
-                    package.Write(info.m_name);
-                    package.Write(info.m_userInfo.m_id.ToString());
-                    package.Write(info.m_characterID.UserID);
-                    package.Write((int)info.m_characterID.ID);
-                    package.Write(info.m_publicPosition);
-                    package.Write(info.m_position);
-                }
-                peer.m_rpc.Invoke("PlayerList", package);
+                package.Write(info.m_name);
+                package.Write(info.m_userInfo.m_id.ToString());
+                package.Write(info.m_characterID.UserID);
+                package.Write((int)info.m_characterID.ID);
+                package.Write(info.m_publicPosition);
+                package.Write(info.m_position);
             }
+            foreach (ZNetPeer peer in m_peers) peer.m_rpc.Invoke("PlayerList", package);
         }
         else if (Player.m_localPlayer && GetServerRPC() != null)
         {
