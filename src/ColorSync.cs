@@ -388,6 +388,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
             if (string.IsNullOrEmpty(targetId) || targetId.Length > 100 || !TryParseHex(hex, out color)) return;
 
             SetColor(targetId, color, true);
+            if (targetId == LocalId()) AdoptColor(color);
         }
 
         /// <summary>

@@ -69,6 +69,8 @@ namespace Tests
             cat.FileHas("com.playercolorcompass.cfg", "MyColor = 0000FFFF");
             server.LookUntil("map", "\"Cat\" at (0, 0) color 0000FFFF");
             server.FileHas("PlayerColorCompass.colors.txt", "Steam_3=0000FF");
+            bob.Ask("set \"Admin - Player colors\" \"Host (am_1)\" 808080", "Host \\(am_1\\) = 808080FF");
+            server.FileHas("com.playercolorcompass.cfg", "MyColor = 808080FF");
 
             cat.Quit();
             cat.Dispose();
