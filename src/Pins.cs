@@ -170,6 +170,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
             if (net == null) return;
             if (net.IsServer())
             {
+                if (rpc == AddRpc || rpc == RenameRpc) args[2] = CleanName((string)args[2]);
                 StoreUpdate(rpc, args);
                 Relay(null, rpc, args);
             }

@@ -228,6 +228,9 @@ namespace Tests
             Assert.Equal(" b  x y /b  a b", PluginFixture.Call(typeof(Pins), "CleanName", "<b>$x|y</b>\na\rb"));
             Assert.Equal(60, ((string)PluginFixture.Call(typeof(Pins), "CleanName", new string('n', 70))).Length);
             Assert.Equal("", PluginFixture.Call(typeof(Pins), "CleanName", (object)null));
+            PluginFixture.Call(typeof(Pins), "Send", "PCC_PinAdd", new object[] { 0, new Vector3(7f, 0f, 7f), "a|b<c>$d" });
+            PluginFixture.Call(typeof(Pins), "SaveStore");
+            Assert.Contains("P|Meadows|0|7|0|7|0|a b c  d\n", File.ReadAllText(ListPath));
         }
 
         [Fact]
