@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -591,9 +592,12 @@ namespace PlayerColorCompassAndQuickPinTweaks
             }
 
             if (Open || Player.m_localPlayer == null) return;
-            if (!Plugin.PinKey.Value.IsDown() || !InputIsFree()) return;
-
+            // IsDown() is false while a key outside the shortcut is held, so Shift is tested on its own
+            BepInEx.Configuration.KeyboardShortcut key = Plugin.PinKey.Value;
             bool change = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+            bool down = change ? Input.GetKeyDown(key.MainKey) && key.Modifiers.All(Input.GetKey) : key.IsDown();
+            if (!down || !InputIsFree()) return;
+
             TryPin(change);
         }
 

@@ -300,12 +300,12 @@ namespace BepInEx.Configuration
         public KeyCode MainKey { get; }
         public KeyCode[] Modifiers { get; }
 
-        /// <summary>True in the frame the main key goes down while the modifiers are held.</summary>
+        /// <summary>True in the frame the main key goes down while the modifiers, and no other key, are held.</summary>
         public bool IsDown()
         {
             if (MainKey == KeyCode.None || !Input.GetKeyDown(MainKey)) return false;
-            foreach (KeyCode modifier in Modifiers ?? new KeyCode[0])
-                if (!Input.GetKey(modifier)) return false;
+            foreach (KeyCode key in Enum.GetValues(typeof(KeyCode)))
+                if (key != KeyCode.None && Input.GetKey(key) != (key == MainKey || Array.IndexOf(Modifiers, key) >= 0)) return false;
             return true;
         }
 

@@ -40,6 +40,8 @@ namespace Tests
             game.LookWithout("gui", "Pin:");
             game.Wait(0.5);
             game.Ask("key P", "Already pinned here");
+            game.Send("key P shift", "gui", "type Bushes", "key Return", "wait 0.5");
+            game.FileHas("PlayerColorCompass.pinpresets.txt", "Raspberry|1|Bushes|F09A2B");
 
             game.Send("look 180", "key P");
             game.LookUntil("gui", "label \"Pin: Troll Cave\"", "textfield \"Troll Cave\"");
