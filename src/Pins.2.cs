@@ -613,6 +613,7 @@ internal static class Pins
 		}
 		else
 		{
+			reply.SetPos(0);
 			ApplySnapshot(null, reply);
 		}
 	}
@@ -767,6 +768,7 @@ internal static class Pins
 		var pkg = BuildMyPins();
 		if (zn.IsServer())
 		{
+			pkg.SetPos(0);
 			HandleHello(null, pkg);
 		}
 		else

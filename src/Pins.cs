@@ -649,7 +649,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
             foreach (int[] t in Tombs.Values)
             { reply.Write(t[0]); reply.Write(t[1]); reply.Write(t[2]); }
             if (rpc != null) rpc.Invoke(SnapshotRpc, reply);
-            else ApplySnapshot(null, reply);
+            else { reply.SetPos(0); ApplySnapshot(null, reply); }
         }
 
         private static void ApplySnapshot(ZRpc rpc, ZPackage pkg)
@@ -748,7 +748,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
             _helloFor = net;
             SharedTints.Clear();   // drop colours left over from the previous world's pins
             ZPackage mine = BuildMyPins();
-            if (net.IsServer()) HandleHello(null, mine);
+            if (net.IsServer()) { mine.SetPos(0); HandleHello(null, mine); }
             else net.GetServerRPC()?.Invoke(HelloRpc, mine);
         }
 

@@ -114,7 +114,6 @@ public class ZPackage
     private readonly MemoryStream m_stream = new MemoryStream();
     private readonly BinaryWriter m_writer;
     private readonly BinaryReader m_reader;
-    private long m_readPos;
 
     public ZPackage()
     {
@@ -122,40 +121,28 @@ public class ZPackage
         m_reader = new BinaryReader(m_stream);
     }
 
+    /// <summary>A received package: read from its start.</summary>
     public ZPackage(byte[] data) : this()
     {
         m_stream.Write(data, 0, data.Length);
+        m_stream.Position = 0;
     }
 
     public byte[] GetArray() { return m_stream.ToArray(); }
 
-    // Writes go to the end, reads go on from where the last read stopped.
-    private BinaryWriter Writer
-    {
-        get
-        {
-            m_stream.Position = m_stream.Length;
-            return m_writer;
-        }
-    }
+    // One position for writing and reading, as in a stream: a package written here is read
+    // from its start only after SetPos(0).
+    public void SetPos(int pos) { m_stream.Position = pos; }
 
-    private T Read<T>(Func<BinaryReader, T> read)
-    {
-        m_stream.Position = m_readPos;
-        T value = read(m_reader);
-        m_readPos = m_stream.Position;
-        return value;
-    }
-
-    public void Write(int value) { Writer.Write(value); }
-    public void Write(long value) { Writer.Write(value); }
-    public void Write(float value) { Writer.Write(value); }
-    public void Write(bool value) { Writer.Write(value); }
-    public void Write(string value) { Writer.Write(value ?? ""); }
+    public void Write(int value) { m_writer.Write(value); }
+    public void Write(long value) { m_writer.Write(value); }
+    public void Write(float value) { m_writer.Write(value); }
+    public void Write(bool value) { m_writer.Write(value); }
+    public void Write(string value) { m_writer.Write(value ?? ""); }
 
     public void Write(Vector3 value)
     {
-        Writer.Write(value.x);
+        m_writer.Write(value.x);
         m_writer.Write(value.y);
         m_writer.Write(value.z);
     }
@@ -163,17 +150,17 @@ public class ZPackage
     public void Write(ZPackage package)
     {
         byte[] data = package.GetArray();
-        Writer.Write(data.Length);
+        m_writer.Write(data.Length);
         m_writer.Write(data);
     }
 
-    public int ReadInt() { return Read(r => r.ReadInt32()); }
-    public long ReadLong() { return Read(r => r.ReadInt64()); }
-    public float ReadSingle() { return Read(r => r.ReadSingle()); }
-    public bool ReadBool() { return Read(r => r.ReadBoolean()); }
-    public string ReadString() { return Read(r => r.ReadString()); }
-    public Vector3 ReadVector3() { return Read(r => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle())); }
-    public ZPackage ReadPackage() { return new ZPackage(Read(r => r.ReadBytes(r.ReadInt32()))); }
+    public int ReadInt() { return m_reader.ReadInt32(); }
+    public long ReadLong() { return m_reader.ReadInt64(); }
+    public float ReadSingle() { return m_reader.ReadSingle(); }
+    public bool ReadBool() { return m_reader.ReadBoolean(); }
+    public string ReadString() { return m_reader.ReadString(); }
+    public Vector3 ReadVector3() { return new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
+    public ZPackage ReadPackage() { return new ZPackage(m_reader.ReadBytes(m_reader.ReadInt32())); }
 }
 
 public interface ISocket

@@ -187,6 +187,7 @@ namespace Tests
             package.Write(1);
             package.Write(id);
             package.Write(((rgb >> 16) & 0xFF) | (rgb & 0xFF00) | ((rgb & 0xFF) << 16));
+            package.SetPos(0);
             return package;
         }
     }

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using PlayerColorCompassAndQuickPinTweaks;
 using UnityEngine;
@@ -56,11 +57,16 @@ namespace Tests
             Assert.Contains("P|Meadows|1|-20|0|30|1|Ore", list);
             server.Quit();
             server.Dispose();
+            // the host's map as it kept it: without Base, and with a pin the list does not know
+            string profile = Path.Combine(serverDir, "profile", "Meadows.txt");
+            File.WriteAllLines(profile, File.ReadAllLines(profile).Where(line => !line.EndsWith("|Base")).Append("pin|3|70|0|70|0|Hut"));
 
             using GameProcess again = Server(serverDir);
             using GameProcess dan = Client(again, "Steam_4", "Dan");
             string danMap = dan.LookUntil("map", "Base");
             Assert.Contains("Icon0 \"Base\" at (10, 10)", danMap);
+            Assert.Contains("Icon3 \"Hut\" at (70, 70)", danMap);
+            again.LookUntil("map", "Icon0 \"Base\" at (10, 10)");
             Assert.Contains("Icon1 \"Ore\" at (-20, 30) checked", danMap);
             Assert.DoesNotContain("Lake", danMap);
         }
@@ -191,6 +197,7 @@ namespace Tests
                 package.Write(false);
                 package.Write("");
             }
+            package.SetPos(0);
             return package;
         }
 

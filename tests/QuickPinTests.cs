@@ -140,6 +140,7 @@ namespace Tests
                 package.Write("Name");
                 package.Write("FFFFFF");
             }
+            package.SetPos(0);
             IDictionary presets = (IDictionary)System.Activator.CreateInstance(PluginFixture.Field(typeof(QuickPin), "LocalPresets").GetValue().GetType());
             object[] args = { package, null, presets };
             Assert.True((bool)PluginFixture.Call(typeof(QuickPin), "ReadPresetPackage", args));
@@ -149,6 +150,7 @@ namespace Tests
             ZPackage tooMany = new ZPackage();
             tooMany.Write(true);
             tooMany.Write(1001);
+            tooMany.SetPos(0);
             Assert.False((bool)PluginFixture.Call(typeof(QuickPin), "ReadPresetPackage", tooMany, null, presets));
 
             string log = PluginFixture.Log(() => PluginFixture.Call(typeof(QuickPin), "RPC_AdminSetQuickPins", PluginFixture.From("Steam_3"), new ZPackage()));
