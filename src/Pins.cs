@@ -662,6 +662,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
             if (ZNet.instance != null && !ZNet.instance.IsServer() &&
                 Plugin.RemovePinsNotOnServer.Value != exclusive)
             {
+                if (!_replaceOriginal.HasValue) _replaceOriginal = Plugin.RemovePinsNotOnServer.Value;
                 _adoptingReplace = true;
                 try { Plugin.RemovePinsNotOnServer.Value = exclusive; }
                 finally { _adoptingReplace = false; }
@@ -736,6 +737,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
         private const string SnapshotRpc = "PCC_PinSnapshot";
         private const string AdminSetReplaceRpc = "PCC_AdminSetReplace";
         private static bool _adoptingReplace;
+        private static bool? _replaceOriginal;   // the local rule before a server's was adopted
         private static float _nextAdminCheck;
 
         // once the game is actually running: announce my pins to the server,
@@ -758,6 +760,11 @@ namespace PlayerColorCompassAndQuickPinTweaks
         internal static void Tick()
         {
             for (int i = 0; i < 20 && Outbox.Count > 0; i++) Outbox.Dequeue()();
+            if (ZNet.instance == null && _replaceOriginal.HasValue)
+            {
+                Plugin.RemovePinsNotOnServer.Value = _replaceOriginal.Value;   // out of the server's world: the own rule again
+                _replaceOriginal = null;
+            }
             if (_storeDirty && Time.unscaledTime >= _storeSaveAt) SaveStore();
             SendHelloWhenReady();
             PublishTints();

@@ -56,6 +56,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
         private const string QuickPinsRpc = "PCC_QuickPins";
         private static bool _serverLoaded;
         private static bool _adoptingEnforce;
+        private static bool? _enforceOriginal;   // the local EnforceQuickPins before a server's rule was adopted
         private static ZNet _quickHelloFor;
 
         // The server's list only controls the shortcut when the enforcement switch is on. Without
@@ -519,6 +520,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
 
             if (Plugin.EnforceQuickPins.Value != enforce)
             {
+                if (!_enforceOriginal.HasValue) _enforceOriginal = Plugin.EnforceQuickPins.Value;
                 _adoptingEnforce = true;
                 try { Plugin.EnforceQuickPins.Value = enforce; }
                 finally { _adoptingEnforce = false; }
@@ -576,6 +578,12 @@ namespace PlayerColorCompassAndQuickPinTweaks
             }
 
             ZNet handshakeTo = ZNet.instance;
+            if (handshakeTo == null && _enforceOriginal.HasValue)
+            {
+                // out of the server's world: the player's own rule again
+                Plugin.EnforceQuickPins.Value = _enforceOriginal.Value;
+                _enforceOriginal = null;
+            }
             if (handshakeTo != null && !handshakeTo.IsServer() && _quickHelloFor != handshakeTo && Player.m_localPlayer != null && ColorSync.ServerHasMod)
             {
                 _quickHelloFor = handshakeTo;

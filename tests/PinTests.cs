@@ -117,6 +117,8 @@ namespace Tests
             Assert.DoesNotContain("Quiet", bob.Look("map"));
             again.LookWithout("config", "ServerPinsReplaceMine");
             again.FileHas("com.playercolorcompass.cfg", "ServerPinsReplaceMine = True");
+            again.Quit();
+            Assert.Contains("ServerPinsReplaceMine = False", again.File("com.playercolorcompass.cfg"));
         }
 
         [Fact]

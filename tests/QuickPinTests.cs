@@ -104,6 +104,8 @@ namespace Tests
             server.WaitFor("Admin Steam_2 set the server quick pins \\(1 kinds, enforced: True\\)");
             server.FileHas("PlayerColorCompass.serverpresets.txt", "Raspberry|3|Bushes|F09A2B");
             cat.LookUntil("config", "label \"  Raspberry  ->  Bushes\"");
+            bob.Quit();
+            Assert.Contains("EnforceQuickPins = False", bob.File("com.playercolorcompass.cfg"));
 
             server.Ask("set \"Saved quick pins\" EnforceQuickPins false", "EnforceQuickPins = False");
             cat.LookWithout("config", "->");
