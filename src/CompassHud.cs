@@ -24,6 +24,7 @@ internal static class CompassHud
 
     private static readonly List<Marker> Markers = new();
     private static readonly List<Entry> Entries = new();
+    private static readonly List<Texture2D> Textures = new();
 
     private static GameObject _parent;
     private static RectTransform _compassRect;
@@ -126,6 +127,7 @@ internal static class CompassHud
             Plugin.Log.LogWarning("Compass images could not be loaded");
             return;
         }
+        Textures.AddRange(new[] { compass, maskTexture, center });
         _height = compass.height;
         _compassWidth = compass.width;
         _parent = NewObject("PlayerColorCompass", Hud.instance.m_rootObject.transform);
@@ -193,6 +195,8 @@ internal static class CompassHud
         _mask = null;
         _maskImage = null;
         Markers.Clear();
+        Textures.ForEach(Object.Destroy);
+        Textures.Clear();
     }
 
     private static void Update()

@@ -35,6 +35,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
             "Default", "static_solid", "Default_small", "character", "character_net", "vehicle");
 
         private static int _tintVersion = -1;
+        private static bool _tintEnforced;
         private static readonly Dictionary<string, Color> Tints = new Dictionary<string, Color>();
 
         private static readonly string[] Palette = { "FFFFFF", "E5483F", "F09A2B", "F2D43A", "52C25A", "3FC7C7", "4F95F0", "B068E0" };
@@ -165,9 +166,10 @@ namespace PlayerColorCompassAndQuickPinTweaks
         internal static bool TryGetTint(string name, int type, out Color color)
         {
             Load();
-            if (_tintVersion != _version)
+            if (_tintVersion != _version || _tintEnforced != Enforced)
             {
                 _tintVersion = _version;
+                _tintEnforced = Enforced;
                 Tints.Clear();
                 foreach (Preset p in Presets.Values)
                     if (!string.IsNullOrEmpty(p.Name)) Tints[p.Name + "|" + p.Type] = p.Color;

@@ -222,6 +222,8 @@ namespace PlayerColorCompassAndQuickPinTweaks
 
         private static void Load(Minimap map)
         {
+            if (_dirty)
+                Save();
             if (_map != null)
                 ClearPins();
             Known.Clear();
