@@ -38,7 +38,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
         private static float _nextSave;
         private static Sprite _icon;
 
-        private static string Path_ => Path.Combine(Paths.ConfigPath, "PlayerColorCompass.boats.txt");
+        private static string StorePath => Path.Combine(Paths.ConfigPath, "PlayerColorCompass.boats.txt");
 
         internal static bool TryGetKey(Minimap.PinData pin, out long key)
         {
@@ -236,9 +236,9 @@ namespace PlayerColorCompassAndQuickPinTweaks
             _dirty = false;
             try
             {
-                if (!File.Exists(Path_))
+                if (!File.Exists(StorePath))
                     return;
-                foreach (var line in File.ReadAllLines(Path_))
+                foreach (var line in File.ReadAllLines(StorePath))
                 {
                     var parts = line.Split('|');
                     if (parts.Length < 6)
@@ -286,7 +286,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
                         boat.Pos.y.ToString("R", CultureInfo.InvariantCulture),
                         boat.Pos.z.ToString("R", CultureInfo.InvariantCulture),
                         boat.Name.Replace('|', '_')));
-                File.WriteAllLines(Path_, lines.ToArray());
+                File.WriteAllLines(StorePath, lines.ToArray());
             }
             catch (Exception e)
             {
