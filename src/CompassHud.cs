@@ -328,8 +328,8 @@ internal static class CompassHud
             rect.gameObject.SetActive(true);
             GameObject glass = NewObject("Glass", _pinsRoot);
             Image glassImage = glass.AddComponent<Image>();
-            glassImage.sprite = Pins.StarSprite;
-            glassImage.color = Pins.StarColor;
+            glassImage.sprite = Pins.GlassSprite;
+            glassImage.color = Pins.GlassColor;
             glassImage.raycastTarget = false;
             glass.SetActive(false);
             Markers.Add(new Marker {

@@ -136,11 +136,11 @@ internal static class Pins
 		return true;
 	}
 
-	private const string StarName = "PCC_Star";
+	private const string GlassName = "PCC_Star";
 	private const string HelloRpc = "PCC_PinHello";
 	private const string SnapshotRpc = "PCC_PinSnapshot";
-	private static Sprite _star;
-	internal static readonly Color StarColor = Color.white;
+	private static Sprite _glass;
+	internal static readonly Color GlassColor = Color.white;
 
 	private static string _storeWorld;
 	private static bool _storeDirty;
@@ -153,13 +153,13 @@ internal static class Pins
 	/// A ring with a short handle drawn over followed pins, coloured after the game's own pin pictures,
 	/// built once.
 	/// </summary>
-	internal static Sprite StarSprite
+	internal static Sprite GlassSprite
 	{
 		get
 		{
-			if (_star)
+			if (_glass)
 			{
-				return _star;
+				return _glass;
 			}
 
 			SamplePinColors(out var fill, out var edge);
@@ -192,7 +192,7 @@ internal static class Pins
 			}
 
 			texture.Apply();
-			return _star = Sprite.Create(texture, new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f));
+			return _glass = Sprite.Create(texture, new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f));
 		}
 	}
 
@@ -1387,11 +1387,11 @@ internal static class Pins
 
 		private static RectTransform CreateGlass(Transform parent)
 		{
-			var go = new GameObject(StarName, typeof(RectTransform), typeof(Image)) { layer = parent.gameObject.layer };
+			var go = new GameObject(GlassName, typeof(RectTransform), typeof(Image)) { layer = parent.gameObject.layer };
 			go.transform.SetParent(parent, false);
 			var image = go.GetComponent<Image>();
-			image.sprite = StarSprite;
-			image.color = StarColor;
+			image.sprite = GlassSprite;
+			image.color = GlassColor;
 			image.raycastTarget = false;
 			return go.GetComponent<RectTransform>();
 		}

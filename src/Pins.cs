@@ -15,7 +15,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
         private const string CheckRpc   = "PCC_PinCheck";
         private const string ForceSyncRpc = "PCC_PinForceSync";
         private const string SendPinsRpc  = "PCC_PinSendAll";
-        private const string StarName = "PCC_Star";
+        private const string GlassName = "PCC_Star";
 
         // pins applied from incoming RPCs must not be shared again
         private static bool _remote;
@@ -343,11 +343,11 @@ namespace PlayerColorCompassAndQuickPinTweaks
             return Vector2.Distance(p, a + ab * t);
         }
 
-        internal static Sprite StarSprite
+        internal static Sprite GlassSprite
         {
             get
             {
-                if (_star) return _star;
+                if (_glass) return _glass;
                 // bright, dark rim so it reads on light and dark terrain alike
                 SamplePinColors(out Color fill, out Color edge);
                 Texture2D tex = new Texture2D(128, 128, TextureFormat.RGBA32, false);
@@ -373,14 +373,14 @@ namespace PlayerColorCompassAndQuickPinTweaks
                         tex.SetPixel(px, py, px_col);
                     }
                 tex.Apply();
-                _star = Sprite.Create(tex, new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f));
-                return _star;
+                _glass = Sprite.Create(tex, new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f));
+                return _glass;
             }
         }
 
-        private static Sprite _star;
+        private static Sprite _glass;
 
-        internal static readonly Color StarColor = Color.white;
+        internal static readonly Color GlassColor = Color.white;
 
         // The fill comes from the brightest pixels of the game's pin icons, the edge from the darkest;
         // plain white on a dark rim when they cannot be read.
@@ -1007,12 +1007,12 @@ namespace PlayerColorCompassAndQuickPinTweaks
 
             private static RectTransform CreateGlass(Transform parent)
             {
-                GameObject go = new GameObject(StarName, typeof(RectTransform), typeof(UnityEngine.UI.Image))
+                GameObject go = new GameObject(GlassName, typeof(RectTransform), typeof(UnityEngine.UI.Image))
                     { layer = parent.gameObject.layer };
                 go.transform.SetParent(parent, false);
                 UnityEngine.UI.Image img = go.GetComponent<UnityEngine.UI.Image>();
-                img.sprite = StarSprite;
-                img.color = StarColor;
+                img.sprite = GlassSprite;
+                img.color = GlassColor;
                 img.raycastTarget = false;
                 return go.GetComponent<RectTransform>();
             }
