@@ -41,8 +41,8 @@ namespace PlayerColorCompassAndQuickPinTweaks
         {
             if (pin == null || !IsShared(pin)) return Color.white;
             if (SharedTints.TryGetValue(PinKey((int)pin.m_type, pin.m_pos), out Color c)) return c;
-            return QuickPin.TryGetTint(pin.m_name, (int)pin.m_type, out Color legacy)
-                       ? legacy : Color.white;
+            return QuickPin.TryGetTint(pin.m_name, (int)pin.m_type, out Color presetTint)
+                       ? presetTint : Color.white;
         }
 
         private static string HexOf(Color c) => ColorUtility.ToHtmlStringRGB(c);
@@ -362,15 +362,15 @@ namespace PlayerColorCompassAndQuickPinTweaks
                         Vector2 p = new Vector2(px, py);
                         float ringDist = Mathf.Abs(Vector2.Distance(p, c) - 41f);
                         float stemDist = DistanceToSegment(p, stemA, stemB);
-                        Color px_col = Color.clear;
+                        Color pixel = Color.clear;
                         if (ringDist <= 2.5f || stemDist <= 3.5f)
                         {
                             float shade = Mathf.Lerp(1f, 0.82f, Mathf.Clamp01((px - c.x - (py - c.y)) / 142f + 0.5f));
-                            px_col = new Color(fill.r * shade, fill.g * shade, fill.b * shade, 1f);
+                            pixel = new Color(fill.r * shade, fill.g * shade, fill.b * shade, 1f);
                         }
                         else if (ringDist <= 4f || stemDist <= 5f)
-                            px_col = edge;
-                        tex.SetPixel(px, py, px_col);
+                            pixel = edge;
+                        tex.SetPixel(px, py, pixel);
                     }
                 tex.Apply();
                 _glass = Sprite.Create(tex, new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f));
@@ -396,8 +396,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
                 List<Color> kept = new();
                 // copying to a temporary render texture first works with every texture format
                 Dictionary<Texture2D, RenderTexture> copies = new();
-                RenderTexture depot = RenderTexture.active;
-                int[] order;
+                RenderTexture previous = RenderTexture.active;
                 try
                 {
                     foreach (Minimap.PinType type in new[]
@@ -428,12 +427,12 @@ namespace PlayerColorCompassAndQuickPinTweaks
                 }
                 finally
                 {
-                    RenderTexture.active = depot;
+                    RenderTexture.active = previous;
                     foreach (RenderTexture rt in copies.Values)
                         RenderTexture.ReleaseTemporary(rt);
                 }
                 if (kept.Count < 50) return;
-                order = new int[kept.Count];
+                int[] order = new int[kept.Count];
                 for (int i = 0; i < order.Length; i++) order[i] = i;
                 Array.Sort(order, (a, b) => lights[a].CompareTo(lights[b]));
                 fill = Average(kept, order, (int)(order.Length * 0.7f), order.Length);
@@ -682,7 +681,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
             for (int i = 0; i < nRemoved; i++)
                 removed.Add(pkg.ReadInt() + "|" + pkg.ReadInt() + "|" + pkg.ReadInt());
 
-            int kept = 0, added = 0;
+            int dropped = 0, added = 0;
             _remote = true;
             try
             {
@@ -692,8 +691,8 @@ namespace PlayerColorCompassAndQuickPinTweaks
                     if (!IsShared(pin)) continue;
                     string key = PinKey((int)pin.m_type, pin.m_pos);
                     // pins the server has removed go; with the exclusive rule, so do pins it does not know of
-                    if (removed.Contains(key)) { SharedTints.Remove(key); map.RemovePin(pin); kept++; continue; }
-                    if (exclusive && !wantedKeys.Contains(key)) { SharedTints.Remove(key); map.RemovePin(pin); kept++; continue; }
+                    if (removed.Contains(key)) { SharedTints.Remove(key); map.RemovePin(pin); dropped++; continue; }
+                    if (exclusive && !wantedKeys.Contains(key)) { SharedTints.Remove(key); map.RemovePin(pin); dropped++; continue; }
                 }
             }
             finally { _remote = false; }
@@ -708,7 +707,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
                            default(Splatform.PlatformUserID));
                 added++;
             }
-            Plugin.Log.LogInfo("Pins matched to the server's list: " + added + " added, " + kept + " removed");
+            Plugin.Log.LogInfo("Pins matched to the server's list: " + added + " added, " + dropped + " removed");
         }
 
         internal static void OnReplaceSettingChanged()
@@ -821,7 +820,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
         {
             Minimap map = Minimap.instance;
             if (map == null || !ColorSync.SharePinsEffective) return;
-            Minimap.PinData[] list = new List<Minimap.PinData>(PinsRef(map)).ToArray();
+            Minimap.PinData[] list = PinsRef(map).ToArray();
             foreach (Minimap.PinData p in list)
             {
                 if (!IsShared(p)) continue;
