@@ -231,9 +231,9 @@ namespace PlayerColorCompassAndQuickPinTweaks
         {
             unchecked
             {
-                int num = 17;
-                foreach (char c in text) num = (num * 31) + c;
-                return Color.HSVToRGB((num & 0xFFFF) / 65535f, 0.7f, 1f);
+                int hash = 17;
+                foreach (char c in text) hash = (hash * 31) + c;
+                return Color.HSVToRGB((hash & 0xFFFF) / 65535f, 0.7f, 1f);
             }
         }
 

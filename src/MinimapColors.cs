@@ -21,10 +21,10 @@ internal static class MinimapColors
             List<ZNet.PlayerInfo> playerInfo = PlayerInfoRef(__instance);
             if (playerPins is null || playerInfo is null) return;
             // The pins and the list of the players are aligned by index
-            for (int ii = Mathf.Min(playerPins.Count, playerInfo.Count); --ii >= 0;) {
-                Minimap.PinData pin = playerPins[ii];
+            for (int i = Mathf.Min(playerPins.Count, playerInfo.Count); --i >= 0;) {
+                Minimap.PinData pin = playerPins[i];
                 if (pin?.m_iconElement == null) continue;
-                ZNet.PlayerInfo info = playerInfo[ii];
+                ZNet.PlayerInfo info = playerInfo[i];
                 Color color = ColorSync.GetColor(info.m_userInfo.m_id.ToString());
                 color.a = pin.m_iconElement.color.a;
                 if (pin.m_iconElement.sprite != CompassHud.MarkerSprite) pin.m_iconElement.sprite = CompassHud.MarkerSprite;

@@ -579,19 +579,19 @@ namespace PlayerColorCompassAndQuickPinTweaks
                 if (Enforced && IsAdmin) PushPresets();
             }
 
-            ZNet handshakeTo = ZNet.instance;
-            if (handshakeTo == null && _enforceOriginal.HasValue)
+            ZNet zNet = ZNet.instance;
+            if (zNet == null && _enforceOriginal.HasValue)
             {
                 // out of the server's world: the player's own rule again
                 Plugin.EnforceQuickPins.Value = _enforceOriginal.Value;
                 _enforceOriginal = null;
             }
-            if (handshakeTo != null && !handshakeTo.IsServer() && _quickHelloFor != handshakeTo && Player.m_localPlayer != null && ColorSync.ServerHasMod)
+            if (zNet != null && !zNet.IsServer() && _quickHelloFor != zNet && Player.m_localPlayer != null && ColorSync.ServerHasMod)
             {
-                _quickHelloFor = handshakeTo;
+                _quickHelloFor = zNet;
                 ServerPresets.Clear();
                 _serverEnforced = false;
-                handshakeTo.GetServerRPC()?.Invoke(QuickPinsHelloRpc);
+                zNet.GetServerRPC()?.Invoke(QuickPinsHelloRpc);
             }
             if (ZNet.instance != null && ZNet.instance.IsServer()) EnsureServerPresets();
 
