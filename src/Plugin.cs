@@ -148,7 +148,7 @@ namespace PlayerColorCompassAndQuickPinTweaks
             DetailedMode.SettingChanged += delegate { CompassHud.Rebuild(); };
             Admin = new AdminColors(Config);
             new Harmony(PluginGUID).PatchAll();
-            Log.LogInfo("PlayerColorCompassAndQuickPinTweaks 1.4.0 loaded");
+            Log.LogInfo(PluginName + " " + PluginVersion + " loaded");
         }
 
         private void Update()
