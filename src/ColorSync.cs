@@ -422,6 +422,9 @@ namespace PlayerColorCompassAndQuickPinTweaks
                 Colors[id] = new Color32((byte)(rgb & 0xFF), (byte)((rgb >> 8) & 0xFF), (byte)((rgb >> 16) & 0xFF), 255);
             }
 
+            // A table sent to everybody can come before this client's hello; only the hello's answer brings the settings.
+            if (_helloAttempts == 0) return;
+
             ServerHasMod = true;
 
             // The first table decides between the local and the server's color;

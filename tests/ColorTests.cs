@@ -103,6 +103,16 @@ namespace Tests
             cat.Quit();
             Assert.Contains("SharePins = False", cat.File("com.playercolorcompass.cfg"));
             cat.Dispose();
+
+            // The table Bob's new colour sends to everybody reaches Cat, joining again, before the server's answer does.
+            server.Pause(true);
+            bob.Ask("set Players MyColor 0000FF", "MyColor = 0000FFFF");
+            using GameProcess again = new GameProcess(catDir, "client", "--port", server.Port.ToString(), "--user", "Steam_3", "--name", "Cat");
+            again.WaitFor("loaded");
+            again.Wait(1);
+            server.Pause(false);
+            again.WaitFor("World .* started");
+            again.FileHas("com.playercolorcompass.cfg", "SharePins = True");
         }
 
         [Fact]
@@ -161,10 +171,12 @@ namespace Tests
         public void FirstTableAdoptsTheServersColourUnlessALocalChangeIsPending()
         {
             PluginFixture.Call(typeof(ColorSync), "ResetState");
+            PluginFixture.Field(typeof(ColorSync), "_helloAttempts").SetValue(1);
             PluginFixture.Call(typeof(ColorSync), "RPC_Colors", null, TableWith("Steam_1", 0xFF0000));
             Assert.Equal("FF0000", ColorUtility.ToHtmlStringRGB(Plugin.PlayerColor.Value));
 
             PluginFixture.Call(typeof(ColorSync), "ResetState");
+            PluginFixture.Field(typeof(ColorSync), "_helloAttempts").SetValue(1);
             Plugin.PlayerColor.Value = new Color(0f, 0f, 1f);
             PluginFixture.Call(typeof(ColorSync), "RPC_Colors", null, TableWith("Steam_1", 0x00FF00));
             Assert.Equal("0000FF", ColorUtility.ToHtmlStringRGB(Plugin.PlayerColor.Value));

@@ -179,6 +179,12 @@ namespace Tests
             Thread.Sleep(TimeSpan.FromSeconds(seconds));
         }
 
+        /// <summary>Stops the game's process, or lets it go on, so that what reaches it meanwhile is read in one frame.</summary>
+        public void Pause(bool paused)
+        {
+            Process.Start("kill", (paused ? "-STOP " : "-CONT ") + _process.Id).WaitForExit();
+        }
+
         public string File(string name)
         {
             string path = Path.Combine(Dir, "BepInEx", "config", name);
